@@ -1,0 +1,65 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Internal;
+using Serilog;
+using Server.Configuration;
+using System;
+using System.Dynamic;
+using System.IO;
+
+namespace Server.Entities
+{
+    public class EntityContext : DbContext
+    {
+        private readonly string dbFilePath;
+        private readonly ILogger log;
+        public readonly DateTime CreatedOn;
+
+        public DbSet<Session> Sessions { get; set; }
+        public DbSet<OperationProgress> OperationProgress { get; set; }
+        public DbSet<DeviceMigration> DeviceMigrations { get; set; }
+        public DbSet<SpocGroup> SpocGroups { get; set; }
+        public DbSet<TerminalServer> TerminalServers { get; set; }
+        public DbSet<CertificateGlobalSettings> CertificateGlobalSettings { get; set; }
+        public DbSet<CertificateDetail> CertificateDetails { get; set; }
+
+        public EntityContext(IDbFilenameProvider dbFileNameProvider, ILogger logger)
+        {
+            this.log = logger.ForContext<EntityContext>();
+            this.dbFilePath = dbFileNameProvider.GetPath();
+            this.CreatedOn = DateTime.Now;
+            this.EnsureDatabaseExists();
+        }
+
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
+        {
+            optionsBuilder.UseSqlite($"Data Source={dbFilePath}");
+
+            // To normalize the dates after reading from database
+            optionsBuilder.ReplaceService<IEntityMaterializerSource, MigrationEntityMaterializerSource>();
+        }
+
+        protected override void OnModelCreating(ModelBuilder builder)
+        {
+            builder.Entity<TerminalServer>().HasIndex(ts => new { ts.SpocGroupId, ts.Host, ts.IsMigrationTarget, ts.Port }).IsUnique();
+        }
+
+        public void EnsureDatabaseExists(bool createEmpty = false)
+        {
+            if (createEmpty || !(File.Exists(this.dbFilePath)))
+            {
+                var dirPath = Path.GetDirectoryName(this.dbFilePath);
+                if (!string.IsNullOrWhiteSpace(dirPath) && !Directory.Exists(dirPath))
+                {
+                    log.Information("Creating DB file folder [{DirPath}]", dirPath);
+                    Directory.CreateDirectory(dirPath);
+                }
+
+                log.Information("Creating DB file [{DbFilePath}]", dbFilePath);
+                File.Create(this.dbFilePath).Dispose();
+
+                log.Information("Initializing DB file [{DbFilePath}]", dbFilePath);
+                this.Database.Migrate();
+            }
+        }
+    }
+}

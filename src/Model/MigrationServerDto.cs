@@ -1,0 +1,20 @@
+using System;
+
+namespace Server.Entities
+{
+    public static class DateTimeMapper
+    {
+        public static DateTime Normalize(DateTime value)
+        {
+            return DateTime.SpecifyKind(value, DateTimeKind.Utc);
+        }
+
+        public static DateTime? Normalize2(DateTime? value)
+        {
+            if (value.HasValue)
+                return DateTime.SpecifyKind(value.Value, DateTimeKind.Utc);
+            else
+                return value;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Server.BusinessLogic.Interfaces
+{
+    public interface IMigrationScheduleChecker : IDisposable
+    {
+        void Run(string username, string password);
+    }
+}

@@ -1,0 +1,6 @@
+using Server.Entities;
+
+namespace Server.BusinessLogic
+{
+    public delegate void MigrationResultDelegate(DeviceMigration deviceMigration, string message);
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Server.BusinessLogic.Models
+{
+    [Serializable]
+    public class SqtsAuthenticationRequestData
+    {
+        public Credentials Credentials { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Server.Configuration
+{
+    public interface IDbFilenameProvider
+    {
+        string GetPath();
+    }
+}

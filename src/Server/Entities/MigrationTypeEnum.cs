@@ -1,0 +1,10 @@
+namespace Server.Entities
+{
+    public enum MigrationTypeEnum
+    {
+        NotSelected,
+        Upgrade,
+        New,
+        Import
+    }
+}

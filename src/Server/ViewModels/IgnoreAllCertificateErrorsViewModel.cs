@@ -1,0 +1,10 @@
+using Server.Entities;
+
+namespace Server.ViewModels
+{
+	public class IgnoreAllCertificateErrorsViewModel
+	{
+		public int SessionId { get; set; }
+		public bool Value { get; set; }
+	}
+}

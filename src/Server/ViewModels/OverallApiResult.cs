@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace Server.ViewModels
+{
+	public class OverallApiResult
+	{
+		public bool Success { get; set; }
+		public List<string> Errors { get; set; }
+	}
+}
