@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
 using Server.Entities;
-using Server.Extensions;
 using Server.ViewModels;
 using System;
 using System.Linq;

@@ -1,5 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Metadata.Internal;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Serilog;
 using Server.Configuration;
 using System;
@@ -34,8 +34,14 @@ namespace Server.Entities
         {
             optionsBuilder.UseSqlite($"Data Source={dbFilePath}");
 
+            // The model snapshot was written by EF Core 2.0 and differs from today's model
+            optionsBuilder.ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning));
+        }
+
+        protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        {
             // To normalize the dates after reading from database
-            optionsBuilder.ReplaceService<IEntityMaterializerSource, MigrationEntityMaterializerSource>();
+            configurationBuilder.Properties<DateTime>().HaveConversion<MigrationEntityMaterializerSource>();
         }
 
         protected override void OnModelCreating(ModelBuilder builder)

@@ -1,37 +1,16 @@
-using Microsoft.EntityFrameworkCore.Metadata;
-using Microsoft.EntityFrameworkCore.Metadata.Internal;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using System;
-using System.Linq.Expressions;
-using System.Reflection;
 
 namespace Server.Entities
 {
-    public class MigrationEntityMaterializerSource : EntityMaterializerSource
+    /// <summary>
+    /// Normalizes the dates read from the database to UTC; EntityContext applies it to every DateTime and DateTime? property.
+    /// </summary>
+    public class MigrationEntityMaterializerSource : ValueConverter<DateTime, DateTime>
     {
-        private static readonly MethodInfo NormalizeMethod = typeof(DateTimeMapper).GetTypeInfo().GetMethod("Normalize");
-        private static readonly MethodInfo NormalizeMethod2 = typeof(DateTimeMapper).GetTypeInfo().GetMethod("Normalize2");
-
-        public override Expression CreateReadValueExpression(
-            Expression valueBuffer,
-            Type type,
-            int index,
-            IPropertyBase property)
+        public MigrationEntityMaterializerSource()
+            : base(value => value, value => DateTimeMapper.Normalize(value))
         {
-            if (type == typeof(DateTime))
-            {
-                return Expression.Call(
-                    NormalizeMethod,
-                    base.CreateReadValueExpression(valueBuffer, type, index, property));
-            }
-
-            else if (type == typeof(DateTime?))
-            {
-                return Expression.Call(
-                    NormalizeMethod2,
-                    base.CreateReadValueExpression(valueBuffer, type, index, property));
-            }
-
-            return base.CreateReadValueExpression(valueBuffer, type, index, property);
         }
     }
 }

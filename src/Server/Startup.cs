@@ -49,7 +49,7 @@ namespace Server
 			services.AddSingleton<IDataExporter, DataExporter>();
 			services.AddSingleton<ICsvFactory, CsvFactory>();
 
-			services.AddMvc().AddJsonOptions(options => { options.SerializerSettings.ContractResolver = new DefaultContractResolver(); });
+			services.AddMvc(options => options.EnableEndpointRouting = false).AddNewtonsoftJson(options => { options.SerializerSettings.ContractResolver = new DefaultContractResolver(); });
 		}
 
 		// This method gets called by the runtime. Use this method to configure the HTTP request pipeline.

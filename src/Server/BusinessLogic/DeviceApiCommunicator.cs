@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Server.BusinessLogic.Exceptions;
-using Server.BusinessLogic.Extensions;
 using Server.BusinessLogic.Interfaces;
 using Server.BusinessLogic.Models;
 using Server.Entities;
