@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -13,16 +15,21 @@ using Xunit;
 namespace Server.Tests
 {
     /// <summary>
-    /// Starts the service once for all tests, as Program joins it, with its data folder in a fresh temporary folder.
+    /// Starts the SafeQ stand-in (stubs/SafeQServer) with safeq-data.json, then the service once for all tests,
+    /// as Program joins it, with its data folder in a fresh temporary folder.
     /// </summary>
     public class ServiceFixture : IDisposable
     {
         public const string UserAgent = "MigrationToolTests";
+        public const string Password = "secret";
+        public const string NothingListens = "127.0.0.29";
 
         private readonly IWebHost host;
+        private readonly Process stub;
 
         public string DataFolder { get; }
         public HttpClient Client { get; }
+        public ConcurrentQueue<string> StubOutput { get; } = new ConcurrentQueue<string>();
 
         public ServiceFixture()
         {
@@ -31,11 +38,26 @@ namespace Server.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
             DataFolder = Path.Combine(configHome, "SafeQMigrationTool");
 
+            var deviceApiPort = FreePort();
+            var ready = new TaskCompletionSource<bool>();
+            stub = Process.Start(new ProcessStartInfo("dotnet",
+                $"SafeQServer.dll safeq-data.json {deviceApiPort}") { RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory });
+            stub.OutputDataReceived += (sender, e) =>
+            {
+                StubOutput.Enqueue(e.Data);
+                if (e.Data?.StartsWith("SafeQ stand-in ready") == true) ready.TrySetResult(true);
+            };
+            stub.Exited += (sender, e) => ready.TrySetResult(false);
+            stub.EnableRaisingEvents = true;
+            stub.BeginOutputReadLine();
+            if (!ready.Task.Wait(TimeSpan.FromSeconds(60)) || !ready.Task.Result)
+                throw new InvalidOperationException("The SafeQ stand-in did not start.");
+
             var port = FreePort();
             host = Program.BuildWebHost(new[]
             {
                 "--port", port.ToString(), "--userAgent", UserAgent, "--deviceApiDomain", "Tests",
-                "--deviceApiPort", "1", "--requestTimeout", "10", "--deviceListPageSize", "2"
+                "--deviceApiPort", deviceApiPort.ToString(), "--requestTimeout", "10", "--deviceListPageSize", "2"
             });
             host.Start();
 
@@ -55,6 +77,23 @@ namespace Server.Tests
             return (response.StatusCode, json);
         }
 
+        /// <summary>
+        /// Signs in to the stand-in's Device API, accepting its certificate for a new session first.
+        /// </summary>
+        public async Task<JToken> SignInAsync(string username, string migrationType)
+        {
+            var credentials = new { Hostname = "127.0.0.1", Username = username, Password, MigrationType = migrationType };
+            var (status, body) = await SendAsync(HttpMethod.Put, "api/session", credentials);
+            if (status == HttpStatusCode.InternalServerError && (int)body["Status"] == 403)
+            {
+                await SendAsync(HttpMethod.Patch, "api/CertificateManager/certificate",
+                    new { SessionId = (int)body["Value"]["SessionId"], Thumbprint = (string)body["Value"]["Thumbprint"] });
+                (status, body) = await SendAsync(HttpMethod.Put, "api/session", credentials);
+            }
+            Assert.Equal(HttpStatusCode.OK, status);
+            return body;
+        }
+
         private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -69,6 +108,8 @@ namespace Server.Tests
             Client.Dispose();
             host.StopAsync().Wait();
             host.Dispose();
+            stub.Kill();
+            stub.Dispose();
         }
     }
 
