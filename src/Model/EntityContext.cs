@@ -34,8 +34,9 @@ namespace Server.Entities
         {
             optionsBuilder.UseSqlite($"Data Source={dbFilePath}");
 
-            // The model snapshot was written by EF Core 2.0 and differs from today's model
-            optionsBuilder.ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning));
+            // The model snapshot was written by EF Core 2.0 and differs from today's model;
+            // TerminalServerController includes its devices' terminal servers, which lead back to the one it loads
+            optionsBuilder.ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning, CoreEventId.NavigationBaseIncludeIgnored));
         }
 
         protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)

@@ -77,6 +77,20 @@ namespace Server.Tests
             return (response.StatusCode, json);
         }
 
+        public async Task<JToken> GetAsync(string path)
+        {
+            var (status, body) = await SendAsync(HttpMethod.Get, path);
+            Assert.Equal(HttpStatusCode.OK, status);
+            return body;
+        }
+
+        public async Task<(HttpStatusCode Status, string Body)> UploadAsync(string path, string csv)
+        {
+            using var form = new MultipartFormDataContent { { new StringContent(csv), "file", "import.csv" } };
+            using var response = await Client.PostAsync(path, form);
+            return (response.StatusCode, await response.Content.ReadAsStringAsync());
+        }
+
         /// <summary>
         /// Signs in to the stand-in's Device API, accepting its certificate for a new session first.
         /// </summary>

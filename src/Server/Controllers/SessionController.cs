@@ -126,7 +126,7 @@ namespace Server.Controllers
         {
             try
             {
-                var targetTerminalServers = entityContext.TerminalServers.Where(ts => ts.SessionId == sessionId && ts.IsMigrationTarget).ToList();
+                var targetTerminalServers = entityContext.TerminalServers.Include(ts => ts.MigratedDevices).ThenInclude(md => md.SourceTerminalServer).Where(ts => ts.SessionId == sessionId && ts.IsMigrationTarget).ToList();
                 log.Debug("Target terminal server count for session [{Id}]: [{Count}]", sessionId, targetTerminalServers.Count);
                 return OkResult(new TerminalServerListViewModel(targetTerminalServers));
             }
@@ -143,7 +143,7 @@ namespace Server.Controllers
         {
             try
             {
-                var sourceTerminalServers = entityContext.TerminalServers.Where(ts => ts.SessionId == sessionId && !ts.IsMigrationTarget).ToList();
+                var sourceTerminalServers = entityContext.TerminalServers.Include(ts => ts.OriginalDevices).Where(ts => ts.SessionId == sessionId && !ts.IsMigrationTarget).ToList();
                 log.Debug("Source terminal server count for session [{Id}]: [{Count}]", sessionId, sourceTerminalServers.Count);
                 return OkResult(new TerminalServerListViewModel(sourceTerminalServers));
             }
@@ -232,7 +232,7 @@ namespace Server.Controllers
             {
                 try
                 {
-                    var sessions = entityContext.Sessions.Where(s => s.Hostname.Equals(sessionVM.Hostname, StringComparison.InvariantCultureIgnoreCase) || s.Username.Equals(sessionVM.Username, StringComparison.InvariantCultureIgnoreCase)).Select(s => new SessionViewModel(s, null));
+                    var sessions = entityContext.Sessions.AsEnumerable().Where(s => s.Hostname.Equals(sessionVM.Hostname, StringComparison.InvariantCultureIgnoreCase) || s.Username.Equals(sessionVM.Username, StringComparison.InvariantCultureIgnoreCase)).Select(s => new SessionViewModel(s, null));
 
                     var sessionModels = sessions.ToList();
                     log.Debug("Sessions count: [{Count}]", sessionModels.Count);

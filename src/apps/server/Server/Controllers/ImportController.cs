@@ -54,7 +54,7 @@ namespace Server.Controllers
                         td => td);
                 foreach (var terminalsToImport in terminalsToDevice)
                 {
-                    var spocGroup = GetSpocGroupByDeviceGuid(terminalsToImport.First().DeviceGuid);
+                    var spocGroup = GetSpocGroupByDeviceGuid(sessionId, terminalsToImport.First().DeviceGuid);
                     if (!spocGroup.Name.Equals(terminalsToImport.Key.SpocGroupName))
                     {
                         throw new ImportException($"SpocGroup {terminalsToImport.Key.SpocGroupName} not found.");
@@ -94,6 +94,7 @@ namespace Server.Controllers
         {
             var targetServerEntity = entityContext
                 .TerminalServers
+                .AsEnumerable()
                 .SingleOrDefault(ts => ts.SpocGroupId == spocGroup.Id && ts.IsMigrationTarget && ts.Host.Equals(terminalServerName,
                                            StringComparison.InvariantCultureIgnoreCase));
             if (targetServerEntity != null)
@@ -104,7 +105,7 @@ namespace Server.Controllers
             return AddTerminalServer(spocGroup.SessionId, spocGroup.Id, terminalServerName);
         }
 
-        private SpocGroup GetSpocGroupByDeviceGuid(string deviceGuid)
+        private SpocGroup GetSpocGroupByDeviceGuid(int sessionId, string deviceGuid)
         {
             var deviceMigration =
                 entityContext
@@ -112,7 +113,7 @@ namespace Server.Controllers
                     .Include(dm => dm.SourceTerminalServer)
                     .ThenInclude(sts => sts.SpocGroup)
                     .Single(
-                        dm => dm.DeviceGuid.Equals(deviceGuid));
+                        dm => dm.SessionId == sessionId && dm.DeviceGuid.Equals(deviceGuid));
             return deviceMigration.SourceTerminalServer.SpocGroup;
         }
 
