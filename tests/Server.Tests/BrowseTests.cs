@@ -22,7 +22,7 @@ namespace Server.Tests
         public async Task EveryGetAnswersTheLoadedTopology()
         {
             var id = (int)(await service.SignInAsync("browse", "Upgrade"))["Id"];
-            var groups = (await service.GetAsync($"api/session/{id}/spocGroup"))["SpocGroups"].ToDictionary(g => (string)g["Name"], g => (int)g["Id"]);
+            var groups = await service.SpocGroupsAsync(id);
             Assert.Equal("Default", (string)(await service.GetAsync($"api/SpocGroup/{groups["Default"]}"))["Name"]);
 
             var expected = new[] { "127.0.0.21: device-a1-1 device-a1-2 device-a1-4", "127.0.0.22: device-a2-1", "127.0.0.23: device-b1-1" };

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -73,7 +75,8 @@ namespace Server.Tests
             using var response = await Client.SendAsync(request);
             var text = await response.Content.ReadAsStringAsync();
             JToken json = null;
-            try { json = text.Length > 0 ? JToken.Parse(text) : null; } catch (JsonReaderException) { json = text; }
+            try { json = text.Length > 0 ? JToken.ReadFrom(new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None }) : null; }
+            catch (JsonReaderException) { json = text; }
             return (response.StatusCode, json);
         }
 
@@ -82,6 +85,36 @@ namespace Server.Tests
             var (status, body) = await SendAsync(HttpMethod.Get, path);
             Assert.Equal(HttpStatusCode.OK, status);
             return body;
+        }
+
+        public async Task<Dictionary<string, int>> SpocGroupsAsync(int sessionId) =>
+            (await GetAsync($"api/session/{sessionId}/spocGroup"))["SpocGroups"].ToDictionary(g => (string)g["Name"], g => (int)g["Id"]);
+
+        public async Task<Dictionary<string, JToken>> DevicesAsync(int sessionId) =>
+            (await GetAsync($"api/session/{sessionId}/device"))["Devices"].ToDictionary(d => (string)d["DeviceGuid"]);
+
+        public async Task<int> AddTargetAsync(int sessionId, int spocGroupId, string host)
+        {
+            var (status, _) = await SendAsync(HttpMethod.Post, "api/TerminalServer",
+                new { TerminalServers = new[] { new { Host = host, SpocGroupId = spocGroupId } } });
+            Assert.Equal(HttpStatusCode.OK, status);
+            return (int)(await GetAsync($"api/session/{sessionId}/terminalServer/target"))["TerminalServers"]
+                .Single(ts => (string)ts["Host"] == host && (int)ts["SpocGroupId"] == spocGroupId)["Id"];
+        }
+
+        /// <summary>
+        /// Waits until the migrations of these devices have ended (Success or Failed), for 30 seconds at most.
+        /// </summary>
+        public async Task<Dictionary<int, JToken>> EndedMigrationsAsync(int sessionId, params int[] deviceIds)
+        {
+            for (var attempt = 0; ; attempt++)
+            {
+                var migrations = (await GetAsync($"api/session/{sessionId}/migration"))["MigrationList"]
+                    .Where(m => deviceIds.Contains((int)m["Id"])).ToDictionary(m => (int)m["Id"]);
+                if (migrations.Values.All(m => (int)m["MigrationResult"] >= 3) || attempt == 300)
+                    return migrations;
+                await Task.Delay(100);
+            }
         }
 
         public async Task<(HttpStatusCode Status, string Body)> UploadAsync(string path, string csv)
@@ -119,11 +152,11 @@ namespace Server.Tests
 
         public void Dispose()
         {
+            stub.Kill();
+            stub.Dispose();
             Client.Dispose();
             host.StopAsync().Wait();
             host.Dispose();
-            stub.Kill();
-            stub.Dispose();
         }
     }
 

@@ -20,7 +20,7 @@ namespace Server.Tests
         public async Task TargetsAreAddedImportedAndDeleted()
         {
             var id = (int)(await service.SignInAsync("targets", "Upgrade"))["Id"];
-            var groups = (await service.GetAsync($"api/session/{id}/spocGroup"))["SpocGroups"].ToDictionary(g => (string)g["Name"], g => (int)g["Id"]);
+            var groups = await service.SpocGroupsAsync(id);
 
             var add = new { TerminalServers = new[] { new { Host = "127.0.0.24", SpocGroupId = groups["Default"] } } };
             var (status, _) = await service.SendAsync(HttpMethod.Post, "api/TerminalServer", add);

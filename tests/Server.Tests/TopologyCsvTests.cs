@@ -31,7 +31,7 @@ namespace Server.Tests
             var (status, _) = await service.UploadAsync($"api/Import/{id}/topology/csv", filled);
             Assert.Equal(HttpStatusCode.OK, status);
 
-            var devices = (await service.GetAsync($"api/session/{id}/device"))["Devices"].ToDictionary(d => (string)d["DeviceGuid"]);
+            var devices = await service.DevicesAsync(id);
             Assert.Equal("127.0.0.24", (string)devices["device-a1-1"]["TerminalServerToName"]);
             Assert.Equal("127.0.0.23", (string)devices["device-b1-1"]["TerminalServerToName"]);
             Assert.Single((await service.GetAsync($"api/session/{id}/terminalServer/target"))["TerminalServers"], ts => (string)ts["Host"] == "127.0.0.23");

@@ -44,7 +44,7 @@ namespace Server.BusinessLogic
                 return;
             }
 
-            monitor = Task.Factory.StartNew(() => MonitorMigrations(username, password), cancellationTokenSource.Token);
+            monitor = Task.Run(() => MonitorMigrations(username, password), cancellationTokenSource.Token);
         }
 
         /// <inheritdoc />
@@ -203,8 +203,8 @@ namespace Server.BusinessLogic
 
         public void Dispose()
         {
+            cancellationTokenSource?.Cancel();
             cancellationTokenSource?.Dispose();
-            monitor?.Dispose();
             foreach (IMigrator migrator in migratorsList)
             {
                 migrator.OnMigrationStarted -= Migrator_OnMigrationStarted;

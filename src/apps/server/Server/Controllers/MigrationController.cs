@@ -44,7 +44,7 @@ namespace Server.Controllers
                     .Include(dm => dm.SourceTerminalServer)
                     .Include(dm => dm.TargetTerminalServer)
                     .Include(dm => dm.Session)
-                    .Where(dm => migrationListViewModel.MigrationList.Any(ml => ml.Id == dm.Id))
+                    .Where(dm => migrationListViewModel.MigrationList.Select(ml => ml.Id).Contains(dm.Id))
                     .ToList();
 
                 if (!deviceMigrationEntities.Any())
