@@ -66,6 +66,12 @@ namespace Server.Controllers
                         return this.ErrorResult($"Error while getting device migration for device [{deviceVm.Id}]");
                     }
 
+                    if (device == null)
+                    {
+                        log.Error("Device migration for device [{Id}] not found", deviceVm.Id);
+                        return this.ErrorResult($"Device migration for device [{deviceVm.Id}] not found");
+                    }
+
                     if (deviceVm.TerminalServerToId != device.TargetTerminalServerId)
                     {
                         if (deviceVm.TerminalServerToId != null)
@@ -140,6 +146,12 @@ namespace Server.Controllers
                     {
                         log.Error(ex, "Error while getting device migration for device [{Id}]", deviceVm.Id);
                         return this.ErrorResult($"Error while getting device migration for device [{deviceVm.Id}]");
+                    }
+
+                    if (device == null)
+                    {
+                        log.Error("Device migration for device [{Id}] not found", deviceVm.Id);
+                        return this.ErrorResult($"Device migration for device [{deviceVm.Id}] not found");
                     }
 
                     if (deviceVm.RepeatEach.HasValue)

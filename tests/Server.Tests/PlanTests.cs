@@ -52,6 +52,13 @@ namespace Server.Tests
 
             (status, _) = await service.SendAsync(HttpMethod.Put, "api/Device", new { Devices = new object[0] });
             Assert.Equal(HttpStatusCode.BadRequest, status);
+
+            foreach (var path in new[] { "api/Device", "api/Device/repeateach" })
+            {
+                var (unknown, body) = await service.SendAsync(HttpMethod.Put, path, new { Devices = new[] { new { Id = 999999, RepeatEach = 5 } } });
+                Assert.Equal(HttpStatusCode.InternalServerError, unknown);
+                Assert.Equal("Device migration for device [999999] not found", (string)body["Value"]);
+            }
         }
     }
 }
