@@ -24,12 +24,13 @@ namespace Server.Tests
             var target = await service.AddTargetAsync(id, groups["Branch"], "127.0.0.24");
             var down = await service.AddTargetAsync(id, groups["Default"], ServiceFixture.NothingListens);
             var devices = await service.DevicesAsync(id);
-            int due = (int)devices["device-b1-1"]["Id"], failing = (int)devices["device-a2-1"]["Id"];
+            int due = (int)devices["device-b1-1"]["Id"], failing = (int)devices["device-a2-1"]["Id"], withoutTarget = (int)devices["device-a1-1"]["Id"];
             var soon = DateTime.UtcNow.AddSeconds(2);
             await service.SendAsync(HttpMethod.Put, "api/Device", new
             {
                 Devices = new object[]
                 {
+                    new { Id = withoutTarget, TerminalServerToId = (int?)null, ScheduledAt = soon },
                     new { Id = due, TerminalServerToId = target, ScheduledAt = soon },
                     new { Id = failing, TerminalServerToId = down, ScheduledAt = soon, RepeatEach = 60 }
                 }

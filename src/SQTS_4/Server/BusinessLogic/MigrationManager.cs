@@ -80,18 +80,26 @@ namespace Server.BusinessLogic
             {
                 using (var serviceScope = serviceProvider.CreateScope())
                 {
-                    var context = serviceScope.ServiceProvider.GetService<EntityContext>();
-                    RescheduleFailedMigrations(context);
-                    var migrationsToRun = context.DeviceMigrations.Include(dm => dm.SourceTerminalServer)
-                        .Include(dm => dm.TargetTerminalServer)
-                        .Include(dm => dm.Session)
-                        .Where(dm =>
-                            dm.ScheduledAt != null && dm.ScheduledAt < DateTime.UtcNow &&
-                            dm.MigrationResult != MigrationResult.Waiting &&
-                            dm.MigrationResult != MigrationResult.InProgress).ToList();
-                    if (migrationsToRun.Count > 0)
+                    try
                     {
-                        EnqueueMigrations(migrationsToRun, username, password);
+                        var context = serviceScope.ServiceProvider.GetService<EntityContext>();
+                        RescheduleFailedMigrations(context);
+                        var migrationsToRun = context.DeviceMigrations.Include(dm => dm.SourceTerminalServer)
+                            .Include(dm => dm.TargetTerminalServer)
+                            .Include(dm => dm.Session)
+                            .Where(dm =>
+                                dm.ScheduledAt != null && dm.ScheduledAt < DateTime.UtcNow &&
+                                dm.TargetTerminalServerId != null &&
+                                dm.MigrationResult != MigrationResult.Waiting &&
+                                dm.MigrationResult != MigrationResult.InProgress).ToList();
+                        if (migrationsToRun.Count > 0)
+                        {
+                            EnqueueMigrations(migrationsToRun, username, password);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Error(ex, "Failed to check scheduled migrations.");
                     }
 
                     await Task.Delay(monitorSleepTime, cancellationTokenSource.Token);
