@@ -249,7 +249,7 @@ namespace Server.BusinessLogic
                             }
                         }
                     }
-                    catch (AggregateException exception)
+                    catch (DeviceApiConnectionException exception)
                     {
                         log.Debug(exception, "Loading page [{pageNumber}] failed for [{retryCnt}/{totalRetryCnt}] time.", pageNumber, ++retryCount, 4);
                         // Retry 4 time then throw last error occured.
