@@ -2,6 +2,7 @@ using System.Text;
 using Server.BusinessLogic.Models;
 using System.Collections.Generic;
 using System;
+using System.Text.RegularExpressions;
 
 namespace Server.BusinessLogic.Csv
 {
@@ -38,7 +39,8 @@ namespace Server.BusinessLogic.Csv
                 if (string.IsNullOrWhiteSpace(csvLines[i]))
                     continue;
 
-                var row = csvLines[i].Split(delimiter);
+                // The formatter quotes the names, which may hold the delimiter
+                var row = Regex.Split(csvLines[i], Regex.Escape(delimiter) + "(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
                 var fill = new TopologyItemDto
                 {
                     SpocGroupName = row[0].Trim('"'),
