@@ -44,8 +44,8 @@ namespace Server.BusinessLogic
             overallReport.Migrated = overallReport.Failed + overallReport.Succeed;
             #endregion
 
-            var sportGroups = entityContext.SpocGroups.Where(sg => sg.SessionId == sessionId).ToList();
-            foreach (var spocGroup in sportGroups)
+            var spocGroups = entityContext.SpocGroups.Where(sg => sg.SessionId == sessionId).ToList();
+            foreach (var spocGroup in spocGroups)
             {
                 var model = new SpocGroupReportViewModel(spocGroup)
                 {

@@ -184,11 +184,11 @@ namespace Server.BusinessLogic
                 {
                     var parsedResult = JsonConvert.DeserializeObject<dynamic>(result);
 
-                    int.TryParse((string)parsedResult.meta.page.totalPages, out int pageCount);
+                    int.TryParse((string)parsedResult.meta.page.totalPages, out int deviceCount);
 
-                    log.Debug("[{Count}] devices returned for SPOC [{SpocGuid}] from [{Hostname}]", pageCount, spocGuid, hostname);
+                    log.Debug("[{Count}] devices returned for SPOC [{SpocGuid}] from [{Hostname}]", deviceCount, spocGuid, hostname);
 
-                    return pageCount;
+                    return deviceCount;
                 }
                 else
                 {

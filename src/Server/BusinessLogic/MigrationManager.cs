@@ -60,9 +60,9 @@ namespace Server.BusinessLogic
                                      dm.MigrationResult != MigrationResult.InProgress))
                     {
                         SetMigrationToWaiting(m);
-                        var p = GetMigrator(username, password,
+                        var migrator = GetMigrator(username, password,
                             m);
-                        p.EnqueueMigration(m, cancellationTokenSource.Token);
+                        migrator.EnqueueMigration(m, cancellationTokenSource.Token);
                     }
                 }
                 catch (Exception ex)

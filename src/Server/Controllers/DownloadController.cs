@@ -17,7 +17,7 @@ namespace Server.Controllers
         private readonly IDataExporter dataExporter;
         private readonly ILogger log;
         private const string overallMigrationReportFilenameFormat = "Cumulative_Migration_Report_{0:yyyy-MM-dd_hh-mm-ss-tt}.csv";
-        private const string spocGroupMigrationReporFilenameFormat = "SpocGroup_{0}_Migration_Report_{1:yyyy-MM-dd_hh-mm-ss-tt}.csv";
+        private const string spocGroupMigrationReportFilenameFormat = "SpocGroup_{0}_Migration_Report_{1:yyyy-MM-dd_hh-mm-ss-tt}.csv";
         private const string exportFilename = "export.csv";
         private const string sessionDoesNotExistLogTemplate = "Session [{SessionId}] does not exist.";
         private const string csvContentType = "text/csv";
@@ -42,7 +42,7 @@ namespace Server.Controllers
 
             var data = this.dataExporter.GetSpocGroupMigrationReportData(entityContext, spocGroupId);
             var migrationReportText = this.csvFactory.MigrationReportToCsv(data, ",");
-            var filename = string.Format(spocGroupMigrationReporFilenameFormat, HttpUtility.UrlEncode(spocGroup.Name), DateTime.Now);
+            var filename = string.Format(spocGroupMigrationReportFilenameFormat, HttpUtility.UrlEncode(spocGroup.Name), DateTime.Now);
 
             return this.File(this.ToBytes(migrationReportText), csvContentType, filename);
         }

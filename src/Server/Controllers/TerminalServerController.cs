@@ -90,11 +90,11 @@ namespace Server.Controllers
             {
                 try
                 {
-                    var sgWithSessionAndServers = entityContext.SpocGroups
+                    var spocGroup = entityContext.SpocGroups
                                 .Include(s => s.TerminalServers)
                                 .Single(s => s.Id == ts.SpocGroupId);
 
-                    if (sgWithSessionAndServers.TerminalServers.Any(sgts => sgts.Host == ts.Host && sgts.IsMigrationTarget))
+                    if (spocGroup.TerminalServers.Any(sgts => sgts.Host == ts.Host && sgts.IsMigrationTarget))
                     {
                         log.Error("Terminal server [{Hostname}] already exists", ts.Host);
                         return ErrorResult("Server '" + ts.Host + "' already exists.");
@@ -105,7 +105,7 @@ namespace Server.Controllers
                         Host = ts.Host,
                         Port = 5022,
                         SpocGroupId = ts.SpocGroupId,
-                        SessionId = sgWithSessionAndServers.SessionId,
+                        SessionId = spocGroup.SessionId,
                         IsMigrationTarget = true
                     });
                 }

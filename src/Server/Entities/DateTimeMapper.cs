@@ -9,7 +9,7 @@ namespace Server.Entities
             return DateTime.SpecifyKind(value, DateTimeKind.Utc);
         }
 
-        public static DateTime? Normalize2(DateTime? value)
+        public static DateTime? Normalize(DateTime? value)
         {
             if (value.HasValue)
                 return DateTime.SpecifyKind(value.Value, DateTimeKind.Utc);

@@ -71,8 +71,8 @@ namespace Server.BusinessLogic.Csv
 
         private string GetMigrationResultDescription(MigrationResult migrationResult)
         {
-            var result = typeof(MigrationResult);
-            var memInfo = result.GetMember(migrationResult.ToString());
+            var migrationResultType = typeof(MigrationResult);
+            var memInfo = migrationResultType.GetMember(migrationResult.ToString());
             var attributes = memInfo[0].GetCustomAttributes(typeof(DescriptionAttribute), false);
 
             if (attributes == null || !attributes.Any())

@@ -10,6 +10,6 @@ namespace Server.BusinessLogic.Interfaces
         IEnumerable<TopologyItemDto> GetStoredTopology(EntityContext entityContext, int sessionId);
         OverallReportViewModel GetOverallReportModel(EntityContext entityContext, int sessionId);
         IEnumerable<DeviceMigration> GetSessionMigrationReportData(EntityContext entityContext, int sessionId);
-        IEnumerable<DeviceMigration> GetSpocGroupMigrationReportData(EntityContext entityContext, int sessionId);
+        IEnumerable<DeviceMigration> GetSpocGroupMigrationReportData(EntityContext entityContext, int spocGroupId);
     }
 }
