@@ -5,13 +5,14 @@ using Server.Entities;
 using System.Threading.Tasks;
 using Serilog;
 using Server.BusinessLogic.Models;
+using Server.Configuration;
 
 namespace Server.BusinessLogic
 {
     /// <inheritdoc />
     public class SessionBuilder : ISessionBuilder
     {
-        private const int defaultConnectionPort = 5022;
+        private const int defaultConnectionPort = Globals.DefaultTerminalServerPort;
         private static readonly string defaultUriScheme = Uri.UriSchemeHttps;
 
         private readonly IDeviceApiCommunicatorFactory deviceApiCommunicatorFactory;

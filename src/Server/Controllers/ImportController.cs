@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Serilog;
 using Server.BusinessLogic.Interfaces;
 using Server.BusinessLogic.Models;
+using Server.Configuration;
 using Server.Controllers.Exceptions;
 using Server.Entities;
 
@@ -235,7 +236,7 @@ namespace Server.Controllers
                 SessionId = sessionId,
                 SpocGroupId = spocGroupId,
                 Host = terminalServerIp,
-                Port = 5022,
+                Port = Globals.DefaultTerminalServerPort,
                 IsMigrationTarget = true,
             };
             entityContext.TerminalServers.Add(terminalServer);

@@ -4,6 +4,7 @@ using Serilog;
 using Server.BusinessLogic;
 using Server.BusinessLogic.Exceptions;
 using Server.BusinessLogic.Interfaces;
+using Server.Configuration;
 using Server.Entities;
 using Server.ViewModels;
 using System;
@@ -90,7 +91,7 @@ namespace Server.Controllers
                 if (session != null)
                 {
                     log.Debug("Session [{Id}] found", id);
-                    var progress = entityContext.OperationProgress.SingleOrDefault(s => s.SessionId == session.Id && s.Kind == "session-update");
+                    var progress = entityContext.OperationProgress.SingleOrDefault(s => s.SessionId == session.Id && s.Kind == OperationProgress.SessionUpdate);
                     return OkResult(progress?.ProgressPercent ?? 100);
                 }
 
@@ -304,7 +305,7 @@ namespace Server.Controllers
                         {
                             Host = sourceTerminalServer.Host,
                             IsMigrationTarget = true,
-                            Port = sourceTerminalServer.Port > 0 ? sourceTerminalServer.Port : 5022,
+                            Port = sourceTerminalServer.Port > 0 ? sourceTerminalServer.Port : Globals.DefaultTerminalServerPort,
                             Session = sourceTerminalServer.Session,
                             SpocGroup = sourceTerminalServer.SpocGroup
                         };
@@ -412,10 +413,10 @@ namespace Server.Controllers
 
         private OperationProgress InitializeOperationProgress(Session session)
         {
-            var progress = entityContext.OperationProgress.SingleOrDefault(s => s.SessionId == session.Id && s.Kind == "session-update");
+            var progress = entityContext.OperationProgress.SingleOrDefault(s => s.SessionId == session.Id && s.Kind == OperationProgress.SessionUpdate);
             if (progress == null)
             {
-                progress = new OperationProgress { SessionId = session.Id, Kind = "session-update" };
+                progress = new OperationProgress { SessionId = session.Id, Kind = OperationProgress.SessionUpdate };
                 entityContext.Add(progress);
                 entityContext.SaveChanges();
             }

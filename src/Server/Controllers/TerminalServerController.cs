@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
+using Server.Configuration;
 using Server.Entities;
 using Server.ViewModels;
 using System;
@@ -103,7 +104,7 @@ namespace Server.Controllers
                     entityContext.Add(new TerminalServer()
                     {
                         Host = ts.Host,
-                        Port = 5022,
+                        Port = Globals.DefaultTerminalServerPort,
                         SpocGroupId = ts.SpocGroupId,
                         SessionId = spocGroup.SessionId,
                         IsMigrationTarget = true
