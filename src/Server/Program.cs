@@ -41,7 +41,7 @@ namespace Server
 			var options = new CommandLineOptions(args);
 			Log.Debug("Building web host");
 			var currentDir = System.IO.Directory.GetCurrentDirectory();
-			var contentRoot = options.GetOptionValue("--contentRoot", currentDir);
+			var contentRoot = options.GetOptionValue(CommandLineOptions.ContentRootOption, currentDir);
 			Log.Debug("Default content root is [{ContentRoot}]", currentDir);
 			if (contentRoot != currentDir && System.IO.Directory.Exists(contentRoot))
 			{
@@ -52,12 +52,12 @@ namespace Server
 			var webHost = WebHost.CreateDefaultBuilder().UseContentRoot(currentDir)
 				.UseKestrel()
 				.UseStartup<Startup>()
-				.UseSetting("--userAgent", options.GetOptionValue("--userAgent"))
-				.UseSetting("--deviceApiDomain", options.GetOptionValue("--deviceApiDomain"))
-				.UseSetting("--deviceApiPort", options.GetOptionValue("--deviceApiPort"))
-				.UseSetting("--requestTimeout", options.GetOptionValue("--requestTimeout"))
-				.UseSetting("--deviceListPageSize", options.GetOptionValue("--deviceListPageSize"))
-				.UseUrls(new string[] { $"http://localhost:{options.GetOptionValue("--port")}" })
+				.UseSetting(CommandLineOptions.UserAgentOption, options.GetOptionValue(CommandLineOptions.UserAgentOption))
+				.UseSetting(CommandLineOptions.DeviceApiDomainOption, options.GetOptionValue(CommandLineOptions.DeviceApiDomainOption))
+				.UseSetting(CommandLineOptions.DeviceApiPortOption, options.GetOptionValue(CommandLineOptions.DeviceApiPortOption))
+				.UseSetting(CommandLineOptions.RequestTimeoutOption, options.GetOptionValue(CommandLineOptions.RequestTimeoutOption))
+				.UseSetting(CommandLineOptions.DeviceListPageSizeOption, options.GetOptionValue(CommandLineOptions.DeviceListPageSizeOption))
+				.UseUrls(new string[] { $"http://localhost:{options.GetOptionValue(CommandLineOptions.PortOption)}" })
 				.UseSerilog()
 				.Build();
 

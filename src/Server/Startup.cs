@@ -39,10 +39,10 @@ namespace Server
 			services.AddSingleton<ITerminalServerStatusChecker, TerminalServerStatusChecker>();
 			services.AddSingleton<IDeviceApiConfiguration, DeviceApiConfiguration>(service =>
 				new DeviceApiConfiguration(
-					Configuration.GetValue<string>("--deviceApiDomain"),
-					Configuration.GetValue<int>("--deviceApiPort"),
-					TimeSpan.FromSeconds(Configuration.GetValue<int>("--requestTimeout")),
-					Configuration.GetValue<int>("--deviceListPageSize")));
+					Configuration.GetValue<string>(CommandLineOptions.DeviceApiDomainOption),
+					Configuration.GetValue<int>(CommandLineOptions.DeviceApiPortOption),
+					TimeSpan.FromSeconds(Configuration.GetValue<int>(CommandLineOptions.RequestTimeoutOption)),
+					Configuration.GetValue<int>(CommandLineOptions.DeviceListPageSizeOption)));
 			services.AddSingleton<ILogger>(Log.Logger);
 			services.AddDbContext<EntityContext>();
 
@@ -71,7 +71,7 @@ namespace Server
 			}
 			else
 			{
-				app.UseMiddleware<UserAgentValidationMiddleware>(Configuration.GetValue<string>("--userAgent"));
+				app.UseMiddleware<UserAgentValidationMiddleware>(Configuration.GetValue<string>(CommandLineOptions.UserAgentOption));
 			}
 
 			app.UseStaticFiles();
