@@ -14,14 +14,12 @@ namespace Server.BusinessLogic
     {
         public IEnumerable<TopologyItemDto> GetStoredTopology(EntityContext entityContext, int sessionId)
         {
-            var result = entityContext.DeviceMigrations
+            return entityContext.DeviceMigrations
                 .Include(dm => dm.SourceTerminalServer)
                 .ThenInclude(dm => dm.SpocGroup)
                 .Where(dm => dm.SessionId == sessionId)
                 .Select(dm => new TopologyItemDto(dm))
                 .ToList();
-
-            return result;
         }
 
         public OverallReportViewModel GetOverallReportModel(EntityContext entityContext, int sessionId)
@@ -63,25 +61,21 @@ namespace Server.BusinessLogic
 
         public IEnumerable<DeviceMigration> GetSessionMigrationReportData(EntityContext entityContext, int sessionId)
         {
-            var result = entityContext.DeviceMigrations
+            return entityContext.DeviceMigrations
                 .Include(dm => dm.SourceTerminalServer)
                 .ThenInclude(dm => dm.SpocGroup)
                 .Include(dm => dm.TargetTerminalServer)
                 .Where(dm => dm.SessionId == sessionId && dm.TargetTerminalServer != null)
                 .OrderBy(dm => dm.SourceTerminalServer.SpocGroupId);
-
-            return result;
         }
 
         public IEnumerable<DeviceMigration> GetSpocGroupMigrationReportData(EntityContext entityContext, int spocGroupId)
         {
-            var data = entityContext.DeviceMigrations
+            return entityContext.DeviceMigrations
                 .Include(dm => dm.SourceTerminalServer)
                 .ThenInclude(dm => dm.SpocGroup)
                 .Include(dm => dm.TargetTerminalServer)
                 .Where(dm => dm.SourceTerminalServer.SpocGroupId == spocGroupId && dm.TargetTerminalServer != null);
-
-            return data;
         }
     }
 }

@@ -53,7 +53,7 @@ namespace Server.BusinessLogic
 
         public async Task<bool> CanSuccessfullyAuthorizeAsync()
         {
-            var request = BuildRequest(HttpMethod.Get, $"devices");
+            var request = BuildRequest(HttpMethod.Get, "devices");
 
             try
             {
@@ -80,7 +80,7 @@ namespace Server.BusinessLogic
             {
                 log.Debug("Reading all SPOC groups from [{Hostname}]", hostname);
 
-                var request = BuildRequest(HttpMethod.Get, $"spooler-controller-groups");
+                var request = BuildRequest(HttpMethod.Get, "spooler-controller-groups");
 
                 string result = await SendRequestAsync(request).ConfigureAwait(false);
 
@@ -324,10 +324,7 @@ namespace Server.BusinessLogic
                             switch (response.StatusCode)
                             {
                                 case HttpStatusCode.OK:
-                                    {
-                                        string result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                                        return result;
-                                    }
+                                    return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                                 case HttpStatusCode.Unauthorized:
                                     throw new UnauthorizedAccessException();
                                 default:

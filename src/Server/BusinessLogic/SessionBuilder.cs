@@ -73,7 +73,7 @@ namespace Server.BusinessLogic
                 if (totalDeviceCount >= 0)
                     await LoadDevicesAsync(deviceApiCommunicator, session, progressPercent, totalDeviceCount).ConfigureAwait(false);
                 else
-                    log.Debug($"Zero device count was got from Device API for each spoc group");
+                    log.Debug("Zero device count was got from Device API for each spoc group");
             }
             finally
             {

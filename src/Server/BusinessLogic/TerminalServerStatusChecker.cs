@@ -26,8 +26,7 @@ namespace Server.BusinessLogic
             try
             {
                 log.Debug("Checking terminal server online status for [{Host}:{Port}]", host, port);
-                var ret = this.IsTerminalServerOnlineAsync(session, host, port).Result;
-                return ret;
+                return this.IsTerminalServerOnlineAsync(session, host, port).Result;
             }
             catch (Exception e)
             {

@@ -14,25 +14,19 @@ namespace Server.BusinessLogic.Csv
         public string TopologyToCsv(IEnumerable<TopologyItemDto> topology, string delimiter = defaultDelimiter)
         {
             var topologyParserFormatter = new CsvTopologyParserFormatter();
-            string csvOutput = topologyParserFormatter.Format(topology, delimiter);
-
-            return csvOutput;
+            return topologyParserFormatter.Format(topology, delimiter);
         }
 
         public IEnumerable<TopologyItemDto> TopologyFromCsv(string csvData, string delimiter = defaultDelimiter)
         {
             var topologyParserFormatter = new CsvTopologyParserFormatter();            
-            var topologyItemDtos = topologyParserFormatter.Parse(csvData, delimiter);
-            
-            return topologyItemDtos;
+            return topologyParserFormatter.Parse(csvData, delimiter);
         }
 
         public string MigrationReportToCsv(IEnumerable<DeviceMigration> migrations, string delimiter = defaultDelimiter)
         {
             var csvMigrationReportFormatter = new CsvMigrationReportFormatter();
-            string csvOutput = csvMigrationReportFormatter.Format(migrations, delimiter);
-
-            return csvOutput;
+            return csvMigrationReportFormatter.Format(migrations, delimiter);
         }
 
         #endregion Public methods

@@ -51,9 +51,7 @@ namespace Server.BusinessLogic.Csv
                     migrationResultDescription));
             }           
 
-            var result = builder.ToString();
-
-            return result;
+            return builder.ToString();
         }
 
         private string FormatLine(
@@ -80,9 +78,7 @@ namespace Server.BusinessLogic.Csv
                 return migrationResult.ToString();
             }
            
-            var description = ((DescriptionAttribute)attributes[0]).Description;
-
-            return description;
+            return ((DescriptionAttribute)attributes[0]).Description;
         }
     }
 }
