@@ -53,9 +53,9 @@ namespace Server.BusinessLogic
                     setting.IgnoreAllCertificateErrors = value;
                     if (value)
                     {
-                        var connectionStatuses = entityContext.TerminalServers
+                        var terminalServers = entityContext.TerminalServers
                             .Where(ts => ts.SessionId == sessionId);
-                        foreach (var terminalServer in connectionStatuses)
+                        foreach (var terminalServer in terminalServers)
                             terminalServer.CertificateError = false;
                     }
                     entityContext.SaveChanges();
