@@ -205,7 +205,7 @@ namespace Server.Controllers
             {
                 var columns = line.Split(',');
                 var spocGroupName = columns[0].Trim();
-                terminalServerIp = columns[1].Trim();
+                terminalServerIp = columns.Length > 1 ? columns[1].Trim() : string.Empty;
                 spocGroup = entityContext.SpocGroups.FirstOrDefault(sg => sg.SessionId == sessionId && sg.Name.Equals(spocGroupName));
                 if (spocGroup == null)
                 {
@@ -225,7 +225,7 @@ namespace Server.Controllers
             }
             else
             {
-                AddTerminalServer(sessionId, spocGroup.Id, terminalServerIp);
+                GetOrAddTerminalServerForSpocGroup(spocGroup, terminalServerIp);
             }
         }
 
