@@ -26,7 +26,7 @@ namespace Server.BusinessLogic.Csv
             if (string.IsNullOrWhiteSpace(csvData))
                 throw new FormatException("Empty data");
 
-            var csvLines = csvData.Split(Environment.NewLine);
+            var csvLines = csvData.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
             var headerError = CheckHeader(csvLines[0], delimiter);
 
             if (headerError != null)
