@@ -354,6 +354,11 @@ namespace Server.Controllers
                     .Include(s => s.TerminalServers)
                     .Include(s => s.SpocGroups)
                     .SingleOrDefault(s => s.Id == sessionId);
+                if (session == null)
+                {
+                    log.Debug("Session [{Id}] not found", sessionId);
+                    return ErrorResult($"Session [{sessionId}] not found.");
+                }
 
                 session.MigrationType = MigrationTypeEnum.NotSelected;
                 session.DeviceMigrations = new List<DeviceMigration>();
