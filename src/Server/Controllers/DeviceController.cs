@@ -76,7 +76,7 @@ namespace Server.Controllers
                     {
                         if (deviceVm.TerminalServerToId != null)
                         {
-                            var targetTerminalServer = entityContext.TerminalServers.Single(ts => ts.Id == deviceVm.TerminalServerToId && ts.IsMigrationTarget);
+                            var targetTerminalServer = entityContext.TerminalServers.SingleOrDefault(ts => ts.Id == deviceVm.TerminalServerToId && ts.IsMigrationTarget);
                             if (targetTerminalServer == null)
                             {
                                 device.TargetTerminalServerId = null;
