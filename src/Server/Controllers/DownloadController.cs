@@ -27,7 +27,7 @@ namespace Server.Controllers
             this.entityContext = entityContext;
             this.csvFactory = csvFactory;
             this.dataExporter = dataExporter;
-            this.log = logger.ForContext<SessionController>();
+            this.log = logger.ForContext<DownloadController>();
         }
 
         [HttpGet("report/{sessionId}/{spocGroupId}/csv")]
