@@ -213,12 +213,15 @@ namespace Server.BusinessLogic
         {
             cancellationTokenSource?.Cancel();
             cancellationTokenSource?.Dispose();
-            foreach (IMigrator migrator in migratorsList)
+            lock (locker)
             {
-                migrator.OnMigrationStarted -= Migrator_OnMigrationStarted;
-                migrator.OnMigrationSucceed -= Migrator_OnMigrationSucceed;
-                migrator.OnMigrationFailed -= Migrator_OnMigrationFailed;
-                migrator.Dispose();
+                foreach (IMigrator migrator in migratorsList)
+                {
+                    migrator.OnMigrationStarted -= Migrator_OnMigrationStarted;
+                    migrator.OnMigrationSucceed -= Migrator_OnMigrationSucceed;
+                    migrator.OnMigrationFailed -= Migrator_OnMigrationFailed;
+                    migrator.Dispose();
+                }
             }
         }
     }
